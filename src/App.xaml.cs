@@ -121,7 +121,7 @@ public partial class App : Application
                     float[]? embedding = await coord.FacialAi.ComputeArcFaceEmbeddingAlignedAsync(frame, faces[0].Landmarks, false);
                     if (embedding != null)
                     {
-                        var (m, cos, margin, _) = coord.Bank.MatchQueries([embedding], topk: 3);
+                        var (m, cos, margin, _) = coord.Bank.MatchQueries([embedding], topK: 3);
                         lines.Add($"[6] ArcFace Match: {m?.Nombre ?? "None"} (cos={cos:0.000}, margin={margin:0.000})");
                         // The match must exist and have a cosine similarity of at least 0.65 to
                         // count as passing.

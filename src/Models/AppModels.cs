@@ -89,6 +89,31 @@ namespace PriraLix.Models
         public string DisplayTitle => $"{Id} • {(string.IsNullOrWhiteSpace(Zone) ? Nombre : Zone)}";
     }
 
+    public enum RecognitionKind
+    {
+        Face,
+        Plate
+    }
+
+    /// <summary>
+    /// Region of interest as fractions of the frame (0..1); the engines multiply by the frame
+    /// size. JSON names match the camelCase of the catalogue file.
+    /// </summary>
+    public class RoiRect
+    {
+        [JsonPropertyName("xMinPct")]
+        public double XMinPct { get; set; }
+
+        [JsonPropertyName("xMaxPct")]
+        public double XMaxPct { get; set; } = 1.0;
+
+        [JsonPropertyName("yMinPct")]
+        public double YMinPct { get; set; }
+
+        [JsonPropertyName("yMaxPct")]
+        public double YMaxPct { get; set; } = 1.0;
+    }
+
     /// <summary>
     /// One face or plate recognition. Face fields (Socio, Puesto, Cosine, Margin) and plate fields
     /// (Placa, Marca, Folio) share the type, and Kind decides which set the tile reads.

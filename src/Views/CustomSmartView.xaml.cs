@@ -94,8 +94,8 @@ public partial class CustomSmartView : UserControl
             if (_tiles.TryGetValue(ev.CameraId, out var tile))
             {
                 var cam = App.Coordinator.Catalog.ResolveCamera(ev.CameraId);
-                tile.BindCamera(cam, ev, eventCount: 0, pinned: false, highlighted: true,
-                    customFitMode: _fitMode, accent: "#D910B981");
+                tile.BindCamera(cam, ev, hits: 0, isPinned: false, isLatest: true,
+                    fitMode: _fitMode, badgeColorHex: "#D910B981");
             }
         }));
     }
@@ -139,8 +139,8 @@ public partial class CustomSmartView : UserControl
 
             // A camera with no recorded event binds with a null event.
             _eventsByCam.TryGetValue(id, out var ev);
-            tile.BindCamera(cam, ev, eventCount: 0, pinned: false, highlighted: false,
-                customFitMode: _fitMode, accent: "#D910B981");
+            tile.BindCamera(cam, ev, hits: 0, isPinned: false, isLatest: false,
+                fitMode: _fitMode, badgeColorHex: "#D910B981");
             TilesGrid.Children.Add(tile);
         }
     }

@@ -82,8 +82,8 @@ public partial class FacialWallView : UserControl
             if (_tiles.TryGetValue(ev.CameraId, out var tile))
             {
                 var cam = App.Coordinator.Catalog.ResolveCamera(ev.CameraId);
-                tile.BindCamera(cam, ev, eventCount: _countsByCam[ev.CameraId],
-                    pinned: false, highlighted: true, customFitMode: _fitMode, accent: "#D97C3AED");
+                tile.BindCamera(cam, ev, hits: _countsByCam[ev.CameraId],
+                    isPinned: false, isLatest: true, fitMode: _fitMode, badgeColorHex: "#D97C3AED");
             }
         }));
     }
@@ -161,15 +161,15 @@ public partial class FacialWallView : UserControl
                 tile.ExpandRequested += (_, c) => new CctvLiveWindow(c, nav) { Owner = Window.GetWindow(this) }.Show();
                 // Manual scan for that camera only; the result reaches this view through the
                 // recognition event, not here.
-                tile.ScanRequested += async (_, c) => await App.Coordinator.FacialAi.AnalyzeCameraNowAsync(c.Id, manual: true);
+                tile.ScanRequested += async (_, c) => await App.Coordinator.FacialAi.AnalyzeCameraNowAsync(c.Id, force: true);
                 _tiles[id] = tile;
             }
 
             _latestByCam.TryGetValue(id, out var ev);
             // Tiles highlight only when the latest face was identified, while a live event always
             // highlights.
-            tile.BindCamera(cam, ev, eventCount: _countsByCam.GetValueOrDefault(id), pinned: false,
-                highlighted: ev?.Identified ?? false, customFitMode: _fitMode, accent: "#D97C3AED");
+            tile.BindCamera(cam, ev, hits: _countsByCam.GetValueOrDefault(id), isPinned: false,
+                isLatest: ev?.Identified ?? false, fitMode: _fitMode, badgeColorHex: "#D97C3AED");
             TilesGrid.Children.Add(tile);
         }
     }

@@ -257,11 +257,11 @@ public partial class RalvetraLiveView : UserControl
             tile.BindCamera(
                 camera: slot.Camera,
                 lastEvent: slot.LastEvent,
-                hitCount: slot.Hits,
+                hits: slot.Hits,
                 isPinned: slot.Pinned,
                 isLatest: string.Equals(slot.CamId, _latestCamId, StringComparison.OrdinalIgnoreCase),
                 fitMode: _fitMode,
-                accentColorHex: slot.LastEvent?.Kind == RecognitionKind.Plate ? "#D90284C7" : "#D97C3AED"
+                badgeColorHex: slot.LastEvent?.Kind == RecognitionKind.Plate ? "#D90284C7" : "#D97C3AED"
             );
 
             TilesGrid.Children.Add(tile);

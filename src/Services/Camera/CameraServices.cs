@@ -11,7 +11,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Media.Imaging;
 using PriraLix.Models;
 
 namespace PriraLix.Services.Camera
@@ -445,14 +444,5 @@ namespace PriraLix.Services.Camera
         }
 
         private sealed class RedirectHttpsException : Exception { }
-    }
-
-    public sealed class LiveFramePacket
-    {
-        public BitmapSource Image { get; init; } = null!;
-        public int Fps { get; init; }
-        public int Width { get; init; }
-        public int Height { get; init; }
-        public string Transport { get; init; } = "MJPEG";
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using PriraLix.Models;
@@ -104,6 +105,34 @@ namespace PriraLix.Services.Data
 
         // Plantillas estructurales de placas mexicanas (L=Letra, D=Dígito)
         private static readonly string[] MxPosTemplates = { "LLLDDDL", "LLLDDDD", "LLDDDDL", "LLDDLLL", "LDDLLL" };
+
+        /// <summary>
+        /// Recasts a read onto each Mexican template of its length, mapping letters and digits
+        /// through the OCR tables. Yields (plate, characters changed), fewest changes first; a
+        /// template is skipped when a character has no mapping for its slot.
+        /// </summary>
+        public static IEnumerable<(string Plate, int Changes)> GenerateMxPositionalCandidates(string token)
+        {
+            var results = new List<(string Plate, int Changes)>();
+            foreach (var template in MxPosTemplates)
+            {
+                if (template.Length != token.Length) continue;
+                var chars = new char[token.Length];
+                int changes = 0;
+                bool ok = true;
+                for (int i = 0; i < token.Length && ok; i++)
+                {
+                    char c = token[i];
+                    bool wantLetter = template[i] == 'L';
+                    if (wantLetter ? char.IsLetter(c) : char.IsDigit(c)) chars[i] = c;
+                    else if ((wantLetter ? OcrToLetter : OcrToDigit).TryGetValue(c, out var mapped)) { chars[i] = mapped; changes++; }
+                    else ok = false;
+                }
+                var plate = new string(chars);
+                if (ok && !results.Exists(r => r.Plate == plate)) results.Add((plate, changes));
+            }
+            return results.OrderBy(r => r.Changes);
+        }
 
         /// <summary>
         /// Busca en el registro sin alucinar. Retorna (esExacto, distancia, vehiculo) o nulo.

@@ -1,0 +1,45 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using PriraLix.Models;
+
+namespace PriraLix.Views.Modals;
+
+/// <summary>
+/// One camera's live picture, large, with steps through the list of cameras it was opened from.
+/// </summary>
+public partial class CctvLiveWindow : Window
+{
+    private readonly IReadOnlyList<CameraInfo> _cameras;
+    private int _index;
+
+    public CctvLiveWindow(CameraInfo camera, IReadOnlyList<CameraInfo> cameras)
+    {
+        InitializeComponent();
+        _cameras = cameras.Count > 0 ? cameras : new[] { camera };
+        _index = Math.Max(0, _cameras.ToList().FindIndex(c => c.Id.Equals(camera.Id, StringComparison.OrdinalIgnoreCase)));
+        ShowCamera(camera);
+        // The tile's own Unloaded may not fire when the window closes, so the stream is stopped
+        // here.
+        Closed += (_, _) => Tile.StopStream();
+    }
+
+    private void ShowCamera(CameraInfo camera)
+    {
+        Title = "Ralvetra • " + camera.DisplayTitle;
+        TitleText.Text = camera.DisplayTitle;
+        PositionText.Text = $"{_index + 1} de {_cameras.Count} • {camera.Ip}";
+        PrevBtn.IsEnabled = NextBtn.IsEnabled = _cameras.Count > 1;
+        Tile.BindCamera(camera);
+    }
+
+    private void Step(int delta)
+    {
+        _index = (_index + delta + _cameras.Count) % _cameras.Count;
+        ShowCamera(_cameras[_index]);
+    }
+
+    private void PrevBtn_Click(object sender, RoutedEventArgs e) => Step(-1);
+    private void NextBtn_Click(object sender, RoutedEventArgs e) => Step(1);
+    private void Close_Click(object sender, RoutedEventArgs e) => Close();
+}
