@@ -43,15 +43,16 @@ namespace PriraLix.Controls
         private void Refresh()
         {
             var events = App.Coordinator.Events.Where(e => !e.Discarded).ToList();
-            var faceCards = TrackingAndGroupingService.GroupFacesBySession(events)
-                .Select(s => (At: s.LatestEvent.Timestamp, Card: BuildCard(s.BestEvent, s)));
-            var plateCards = events.Where(e => e.Kind == RecognitionKind.Plate)
-                .Select(e => (At: e.Timestamp, Card: BuildCard(e, null)));
+            var faceItems = TrackingAndGroupingService.GroupFacesBySession(events)
+                .Select(s => (At: s.LatestEvent.Timestamp, Event: s.BestEvent, Session: (GroupedFaceSession?)s));
+            var plateItems = events.Where(e => e.Kind == RecognitionKind.Plate)
+                .Select(e => (At: e.Timestamp, Event: e, Session: (GroupedFaceSession?)null));
 
-            var cards = faceCards.Concat(plateCards)
+            // Cards are built only for the newest MaxCards, so thumbnails of the rest are never read.
+            var cards = faceItems.Concat(plateItems)
                 .OrderByDescending(x => x.At)
                 .Take(MaxCards)
-                .Select(x => x.Card)
+                .Select(x => BuildCard(x.Event, x.Session))
                 .ToList();
 
             CardsList.ItemsSource = cards;
