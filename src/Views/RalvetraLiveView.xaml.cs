@@ -174,9 +174,15 @@ public partial class RalvetraLiveView : UserControl
     {
         if (_ttlMinutes <= 0) return;
         var now = DateTimeOffset.Now;
-        // The count check is read live during RemoveAll, so at least one slot tends to survive;
-        // zero TTL disables expiry entirely, and pinned slots never expire.
-        int removed = _slots.RemoveAll(s => !s.Pinned && _slots.Count > 1 && (now - s.AddedAt).TotalMinutes > _ttlMinutes);
+        // Expired slots go one at a time, oldest first, while more than one slot is left, so the
+        // wall always keeps at least one; zero TTL disables expiry entirely, and pinned slots
+        // never expire.
+        int removed = 0;
+        while (_slots.Count > 1 && _slots.Where(s => !s.Pinned && (now - s.AddedAt).TotalMinutes > _ttlMinutes).MinBy(s => s.AddedAt) is { } expired)
+        {
+            _slots.Remove(expired);
+            removed++;
+        }
         if (removed > 0) RenderSlots();
     }
 

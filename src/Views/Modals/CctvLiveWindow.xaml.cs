@@ -16,9 +16,15 @@ public partial class CctvLiveWindow : Window
     public CctvLiveWindow(CameraInfo camera, IReadOnlyList<CameraInfo> cameras)
     {
         InitializeComponent();
-        _cameras = cameras.Count > 0 ? cameras : new[] { camera };
-        _index = Math.Max(0, _cameras.ToList().FindIndex(c => c.Id.Equals(camera.Id, StringComparison.OrdinalIgnoreCase)));
+        // A camera that is not in the list it was opened from goes first, so the position text and
+        // previous/next start from it.
+        var list = cameras.ToList();
+        _index = list.FindIndex(c => c.Id.Equals(camera.Id, StringComparison.OrdinalIgnoreCase));
+        if (_index < 0) { list.Insert(0, camera); _index = 0; }
+        _cameras = list;
         ShowCamera(camera);
+        // Inside this window the tile's expand button maximizes it, and a second press restores it.
+        Tile.ExpandRequested += (_, _) => WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
         // The tile's own Unloaded may not fire when the window closes, so the stream is stopped
         // here.
         Closed += (_, _) => Tile.StopStream();
