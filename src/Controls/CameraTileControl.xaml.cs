@@ -25,8 +25,9 @@ namespace PriraLix.Controls
         {
             InitializeComponent();
             // Drops the stream subscription when the tile leaves the visual tree, so a hidden tile
-            // no longer takes frames.
+            // no longer takes frames, and starts it again when the tile comes back.
             Unloaded += (_, _) => StopStream();
+            Loaded += (_, _) => { if (_camera != null && _streamSub == null) RestartStream(); };
         }
 
         /// <summary>
@@ -79,6 +80,8 @@ namespace PriraLix.Controls
 
             if (changedCamera)
             {
+                // The old camera's frame is cleared, so the new one's connection errors show.
+                LiveImage.Source = null;
                 RestartStream();
             }
         }

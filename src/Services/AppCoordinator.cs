@@ -206,14 +206,14 @@ namespace PriraLix.Services
         public void ExportEventsCsv(System.Collections.Generic.IEnumerable<RecognitionEvent> list, string filePath)
         {
             using var sw = new System.IO.StreamWriter(filePath, false, Encoding.UTF8);
-            // Column order must match the value order below; score uses one decimal and booleans
-            // become SI or NO.
+            // Column order must match the value order below; score uses one decimal with a point
+            // whatever the culture, so it stays one field, and booleans become SI or NO.
             sw.WriteLine("ID,Fecha,Hora,Tipo,Camara,Caseta,Etiqueta,Detalle,Score,Identificado,Folio");
             foreach (var ev in list)
             {
                 sw.WriteLine(string.Join(",", new[] {
                     Fm(ev.Id), Fm(ev.FechaFormatted), Fm(ev.HoraFormatted), Fm(ev.Kind == RecognitionKind.Face ? "FACIAL" : "PLACA"),
-                    Fm(ev.CameraId), Fm(ev.Caseta), Fm(ev.Label), Fm(ev.SubLabel), ev.Score.ToString("0.0"),
+                    Fm(ev.CameraId), Fm(ev.Caseta), Fm(ev.Label), Fm(ev.SubLabel), ev.Score.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture),
                     ev.Identified ? "SI" : "NO", Fm(ev.Folio)
                 }));
             }

@@ -29,6 +29,7 @@ public partial class CustomSmartView : UserControl
 
     private CustomConfig _config = new CustomConfig();
     private readonly Dictionary<string, CameraTileControl> _tiles = new(StringComparer.OrdinalIgnoreCase);
+    private List<CameraInfo> _nav = new();
     private readonly Dictionary<string, RecognitionEvent> _eventsByCam = new(StringComparer.OrdinalIgnoreCase);
     private string _fitMode = "contain";
 
@@ -119,9 +120,9 @@ public partial class CustomSmartView : UserControl
         }
 
         TilesGrid.Children.Clear();
-        // The navigation list is captured now, so a window opened from a tile keeps the selection
-        // as it was at this render.
-        var nav = _config.Cameras.Select(id => App.Coordinator.Catalog.ResolveCamera(id)).ToList();
+        // Each render replaces the navigation list, so a window opened from a reused tile gets the
+        // current selection.
+        _nav = _config.Cameras.Select(id => App.Coordinator.Catalog.ResolveCamera(id)).ToList();
         foreach (var id in _config.Cameras)
         {
             var cam = App.Coordinator.Catalog.ResolveCamera(id);
@@ -132,7 +133,7 @@ public partial class CustomSmartView : UserControl
                     ShowRemoveButton = true,
                     Margin = new Thickness(4)
                 };
-                tile.ExpandRequested += (_, c) => new CctvLiveWindow(c, nav) { Owner = Window.GetWindow(this) }.Show();
+                tile.ExpandRequested += (_, c) => new CctvLiveWindow(c, _nav) { Owner = Window.GetWindow(this) }.Show();
                 tile.RemoveRequested += (_, c) => ToggleCamera(c.Id);
                 _tiles[id] = tile;
             }

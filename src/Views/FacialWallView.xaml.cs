@@ -21,6 +21,7 @@ public partial class FacialWallView : UserControl
     /// </summary>
     private readonly List<string> _selectedIds = new() { "CAM-153", "CAM-187", "CAM-087", "CAM-149" };
     private readonly Dictionary<string, CameraTileControl> _tiles = new(StringComparer.OrdinalIgnoreCase);
+    private List<CameraInfo> _nav = new();
     private readonly Dictionary<string, RecognitionEvent> _latestByCam = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, int> _countsByCam = new(StringComparer.OrdinalIgnoreCase);
     private string _fitMode = "contain";
@@ -146,8 +147,8 @@ public partial class FacialWallView : UserControl
         }
 
         TilesGrid.Children.Clear();
-        // Captured at render time for windows opened from tiles.
-        var nav = _selectedIds.Select(id => App.Coordinator.Catalog.ResolveCamera(id)).ToList();
+        // Replaced at each render, so windows opened from reused tiles get the current selection.
+        _nav = _selectedIds.Select(id => App.Coordinator.Catalog.ResolveCamera(id)).ToList();
         foreach (var id in _selectedIds)
         {
             var cam = App.Coordinator.Catalog.ResolveCamera(id);
@@ -158,7 +159,7 @@ public partial class FacialWallView : UserControl
                     ShowScanButton = true,
                     Margin = new Thickness(4)
                 };
-                tile.ExpandRequested += (_, c) => new CctvLiveWindow(c, nav) { Owner = Window.GetWindow(this) }.Show();
+                tile.ExpandRequested += (_, c) => new CctvLiveWindow(c, _nav) { Owner = Window.GetWindow(this) }.Show();
                 // Manual scan for that camera only; the result reaches this view through the
                 // recognition event, not here.
                 tile.ScanRequested += async (_, c) => await App.Coordinator.FacialAi.AnalyzeCameraNowAsync(c.Id, force: true);

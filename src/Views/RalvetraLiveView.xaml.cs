@@ -27,6 +27,8 @@ public partial class RalvetraLiveView : UserControl
     {
         InitializeComponent();
         if (isStandalone) PopoutBtn.Visibility = Visibility.Collapsed;
+        // Subscribed once here, not on Loaded, so reloading the view opens one window per request.
+        FeedPanel.OpenLiveRequested += (_, cam) => OpenLiveModal(cam);
 
         _expiryTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
         _expiryTimer.Tick += (_, _) => PruneExpiredSlots();
@@ -38,10 +40,6 @@ public partial class RalvetraLiveView : UserControl
             _expiryTimer.Start();
             App.Coordinator.NewRecognitionEvent += Coordinator_NewRecognitionEvent;
             App.Coordinator.SettingsChanged += Coordinator_SettingsChanged;
-            
-            // This handler runs on every Loaded, so reloading the control adds another
-            // subscription to the feed panel.
-            FeedPanel.OpenLiveRequested += (_, cam) => OpenLiveModal(cam);
         };
 
         // Streams stop and coordinator handlers are detached on unload, so a hidden view does not
@@ -322,12 +320,14 @@ public partial class RalvetraLiveView : UserControl
 
     private async void ScanAllBtn_Click(object sender, RoutedEventArgs e)
     {
+        // The scans run together and are awaited, so a failure is observed as in a tile's scan.
+        var scans = new List<Task>();
         foreach (var slot in _slots.ToList())
         {
-            if (slot.Camera.IsAlprEnabled) App.Coordinator.AlprAi.AnalyzeCameraNowAsync(slot.CamId, force: true);
-            App.Coordinator.FacialAi.AnalyzeCameraNowAsync(slot.CamId, force: true);
+            if (slot.Camera.IsAlprEnabled) scans.Add(App.Coordinator.AlprAi.AnalyzeCameraNowAsync(slot.CamId, force: true));
+            scans.Add(App.Coordinator.FacialAi.AnalyzeCameraNowAsync(slot.CamId, force: true));
         }
-        await Task.CompletedTask;
+        await Task.WhenAll(scans);
     }
 
     private void ReconnectBtn_Click(object sender, RoutedEventArgs e)

@@ -20,6 +20,7 @@ public partial class AlprWallView : UserControl
     /// only once per camera id.
     /// </summary>
     private readonly Dictionary<string, CameraTileControl> _tiles = new(StringComparer.OrdinalIgnoreCase);
+    private List<CameraInfo> _nav = new();
     private string _fitMode = "contain";
 
     public AlprWallView(bool isStandalone = false)
@@ -61,6 +62,8 @@ public partial class AlprWallView : UserControl
     private void RenderGrid()
     {
         var alprCams = App.Coordinator.Catalog.AlprCameras.Take(4).ToList();
+        // Replaced at each render, so windows opened from reused tiles get the current list.
+        _nav = alprCams;
         TilesGrid.Columns = alprCams.Count <= 1 ? 1 : 2;
         // Rows round up so three cameras give two columns and two rows, and zero cameras still
         // give a one-by-one grid.
@@ -77,7 +80,7 @@ public partial class AlprWallView : UserControl
             if (!_tiles.TryGetValue(cam.Id, out var tile))
             {
                 tile = new CameraTileControl { ShowScanButton = true, Margin = new Thickness(4) };
-                tile.ExpandRequested += (_, c) => new CctvLiveWindow(c, alprCams) { Owner = Window.GetWindow(this) }.Show();
+                tile.ExpandRequested += (_, c) => new CctvLiveWindow(c, _nav) { Owner = Window.GetWindow(this) }.Show();
                 tile.ScanRequested += async (_, c) => await App.Coordinator.AlprAi.AnalyzeCameraNowAsync(c.Id, true);
                 _tiles[cam.Id] = tile;
             }

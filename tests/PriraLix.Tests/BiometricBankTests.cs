@@ -75,6 +75,27 @@ public class BiometricBankTests
     }
 
     [Fact]
+    public void BundledBinsWithTrailingBytesStillLoad()
+    {
+        using var tmp = new TempStore();
+        var data = Path.Combine(AppContext.BaseDirectory, "data");
+        var bins = new[] { "elementos_facial.bin", "marbetes_facial.bin" }.Select(f => Path.Combine(data, f)).ToArray();
+        var saved = bins.Select(File.ReadAllBytes).ToArray();
+        try
+        {
+            // One 512-float row and two stray bytes, which are dropped.
+            foreach (var bin in bins) File.WriteAllBytes(bin, new byte[512 * 4 + 2]);
+            var bank = new BiometricBankService(tmp.Store);
+            Assert.Equal(3, bank.ElementosCount);
+            Assert.Equal(2, bank.TotalVectorsCount);
+        }
+        finally
+        {
+            for (int i = 0; i < bins.Length; i++) File.WriteAllBytes(bins[i], saved[i]);
+        }
+    }
+
+    [Fact]
     public void ImportedBancoFolderLoadsOnlyWhenItsBinMatches()
     {
         using var tmp = new TempStore();

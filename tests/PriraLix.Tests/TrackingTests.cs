@@ -29,11 +29,14 @@ public class TrackingTests
             Face("i1", "CAM-153", 1, elemId: "3307"),
             Face("i2", "CAM-149", 12, elemId: "3307"),
             Face("x1", "CAM-153", 2, "other_key"),
+            // A group started by an event with no camera takes no event from a camera.
+            Face("n1", null!, 30, "unk_bio_bb"),
+            Face("n2", "CAM-153", 29, "unk_bio_bb"),
             new RecognitionEvent { Id = "p1", Kind = RecognitionKind.Plate, CameraId = "CAM-187", Timestamp = T0 }
         });
 
         var byIds = sessions.Select(s => string.Join(",", s.GroupedEvents.Select(e => e.Id).OrderBy(x => x))).OrderBy(x => x).ToList();
-        Assert.Equal(new[] { "i1,i2", "u1,u2", "u3", "u4", "x1" }, byIds);
+        Assert.Equal(new[] { "i1,i2", "n1", "n2", "u1,u2", "u3", "u4", "x1" }, byIds);
         var identified = sessions.Single(s => s.PersonKey == "id_3307");
         Assert.True(identified.IsGrouped);
         Assert.Equal("i2", identified.LatestEvent.Id);
@@ -50,7 +53,8 @@ public class TrackingTests
         var tracks = TrackingAndGroupingService.BuildSubjectTracks(new[]
         {
             plate("CAM-187", 0), plate("CAM-187", 2), plate("CAM-151", 10), plate("CAM-187", 95),
-            Face("u1", "CAM-153", 1, "unk_bio_aa")
+            Face("u1", "CAM-153", 1, "unk_bio_aa"),
+            Face("n1", null!, 3, elemId: "E-101"), Face("n2", "CAM-149", 4, elemId: "E-101")
         });
 
         var track = tracks.Single(t => t.SubjectKey == "plate:SKV-509-B");
@@ -58,6 +62,8 @@ public class TrackingTests
         Assert.Equal(new[] { "CAM-187", "CAM-151" }, track.UniqueCameras);
         Assert.Equal("1h 35m", track.DwellFormatted);
         Assert.Same(track, tracks[0]);
+        // A step with no camera is kept and the next camera follows it.
+        Assert.Equal(new[] { null, "CAM-149" }, tracks.Single(t => t.SubjectKey == "person:elem:E-101").RouteSteps.Select(s => s.CameraId));
     }
 
     [Fact]

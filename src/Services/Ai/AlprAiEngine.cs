@@ -92,7 +92,8 @@ public class AlprAiEngine : IDisposable
         _loopCts = new CancellationTokenSource();
         // The token is captured before Task.Run, and StopAsync waits on this task before disposing
         // the source.
-        _loopTask = Task.Run(() => WorkerLoopAsync(_loopCts.Token));
+        var token = _loopCts.Token;
+        _loopTask = Task.Run(() => WorkerLoopAsync(token));
         await Task.CompletedTask;
     }
 
@@ -101,15 +102,18 @@ public class AlprAiEngine : IDisposable
         // Cancellation and awaiting the loop happen before disposal, so the loop never reads a
         // disposed token source.
         IsRunning = false;
-        if (_loopCts != null)
+        // The source is kept in a local, so a StartAsync made while the old loop is awaited keeps
+        // its own new source.
+        var cts = _loopCts;
+        if (cts != null)
         {
-            try { _loopCts.Cancel(); } catch { }
+            try { cts.Cancel(); } catch { }
             if (_loopTask != null)
             {
                 try { await _loopTask; } catch { }
             }
-            _loopCts.Dispose();
-            _loopCts = null;
+            cts.Dispose();
+            if (_loopCts == cts) _loopCts = null;
         }
     }
 
@@ -137,7 +141,11 @@ public class AlprAiEngine : IDisposable
                 await AnalyzeCameraAsync(cam, false, ct);
             }
             catch (OperationCanceledException) { break; }
-            catch { }
+            catch (Exception ex)
+            {
+                // A failure past the snapshot is shown in the camera's telemetry, not dropped.
+                if (_telemetry.TryGetValue(cam.Id, out var t)) { t.ErrorsCount++; t.LastError = ex.Message; t.Status = "FALLA"; }
+            }
 
             try
             {
@@ -197,40 +205,46 @@ public class AlprAiEngine : IDisposable
         var g160 = ImageProcessingUtils.BgraToMotionGray(frame, 0, 0, frame.Width, frame.Height, 160, 90);
         var state = _states.GetOrAdd(cam.Id, _ => new AlprCamState());
 
-        // The first frame only seeds the background; without force there is nothing to compare
-        // against yet, so no result is returned.
-        if (state.BgGray == null)
+        // A manual scan can run beside the worker loop on the same camera, so the motion state
+        // is read and rewritten under its lock.
+        bool hasMotion;
+        lock (state)
         {
-            state.BgGray = (byte[])g160.Clone();
-            state.PrevGray = (byte[])g160.Clone();
-            if (!force) return null;
-        }
+            // The first frame only seeds the background; without force there is nothing to compare
+            // against yet, so no result is returned.
+            if (state.BgGray == null)
+            {
+                state.BgGray = (byte[])g160.Clone();
+                state.PrevGray = (byte[])g160.Clone();
+                if (!force) return null;
+            }
 
-        var laneDiff = MeasureLaneDiffPct(g160, state.BgGray, roi);
-        var prevDiff = MeasureLaneDiffPct(g160, state.PrevGray!, roi);
-        // PrevGray is replaced after both diffs are measured, so prevDiff compares against the
-        // frame before.
-        state.PrevGray = g160;
+            var laneDiff = MeasureLaneDiffPct(g160, state.BgGray, roi);
+            var prevDiff = MeasureLaneDiffPct(g160, state.PrevGray!, roi);
+            // PrevGray is replaced after both diffs are measured, so prevDiff compares against the
+            // frame before.
+            state.PrevGray = g160;
 
-        // Motion means either a change from the learned background or a sudden change from the
-        // previous frame, so a car that has stopped still counts while the background catches up.
-        var hasMotion = laneDiff >= 6.0 || prevDiff >= 3.5;
+            // Motion means either a change from the learned background or a sudden change from the
+            // previous frame, so a car that has stopped still counts while the background catches up.
+            hasMotion = laneDiff >= 6.0 || prevDiff >= 3.5;
 
-        // Aprendizaje de fondo
-        if (laneDiff < 4.0)
-        {
-            state.CalmCount++;
-            for (int idx = 0; idx < g160.Length; idx++)
-                state.BgGray[idx] = (byte)(Math.Round(state.BgGray[idx] * 0.88 + g160[idx] * 0.12));
-        }
-        else if (prevDiff < 1.2)
-        {
-            state.CalmCount++;
-            if (state.CalmCount > 65)
+            // Aprendizaje de fondo
+            if (laneDiff < 4.0)
+            {
+                state.CalmCount++;
                 for (int idx = 0; idx < g160.Length; idx++)
-                    state.BgGray[idx] = (byte)(Math.Round(state.BgGray[idx] * 0.96 + g160[idx] * 0.04));
+                    state.BgGray[idx] = (byte)(Math.Round(state.BgGray[idx] * 0.88 + g160[idx] * 0.12));
+            }
+            else if (prevDiff < 1.2)
+            {
+                state.CalmCount++;
+                if (state.CalmCount > 65)
+                    for (int idx = 0; idx < g160.Length; idx++)
+                        state.BgGray[idx] = (byte)(Math.Round(state.BgGray[idx] * 0.96 + g160[idx] * 0.04));
+            }
+            else { state.CalmCount = 0; }
         }
-        else { state.CalmCount = 0; }
 
         if (!hasMotion && !force) return null;
 

@@ -221,15 +221,18 @@ public class FacialAiEngine : IDisposable
     {
         // Cancel and await the loop before disposing, so it never reads a disposed token source.
         IsRunning = false;
-        if (_loopCts != null)
+        // The source is kept in a local, so a StartAsync made while the old loop is awaited keeps
+        // its own new source.
+        var cts = _loopCts;
+        if (cts != null)
         {
-            try { _loopCts.Cancel(); } catch { }
+            try { cts.Cancel(); } catch { }
             if (_loopTask != null)
             {
                 try { await _loopTask; } catch { }
             }
-            _loopCts.Dispose();
-            _loopCts = null;
+            cts.Dispose();
+            if (_loopCts == cts) _loopCts = null;
         }
     }
 
@@ -254,7 +257,11 @@ public class FacialAiEngine : IDisposable
                 await AnalyzeCameraAsync(cam, false, ct);
             }
             catch (OperationCanceledException) { break; }
-            catch { }
+            catch (Exception ex)
+            {
+                // A failure past the snapshot is shown in the camera's telemetry, not dropped.
+                if (_telemetry.TryGetValue(cam.Id, out var t)) { t.ErrorsCount++; t.LastError = ex.Message; t.Status = "FALLA"; }
+            }
 
             try
             {

@@ -32,7 +32,7 @@ namespace PriraLix.Services.Camera
                 ConnectTimeout = TimeSpan.FromMilliseconds(3500),
                 SslOptions = new System.Net.Security.SslClientAuthenticationOptions
                 {
-                    RemoteCertificateValidationCallback = (sender, cert, chain, err) => true,
+                    RemoteCertificateValidationCallback = (sender, cert, chain, err) => err == System.Net.Security.SslPolicyErrors.None,
                 },
             };
 

@@ -100,7 +100,7 @@ namespace PriraLix.Services.Data
             // Any trailing bytes beyond a multiple of 4 are dropped. Rows that overrun the array
             // are skipped at match time by the bounds check.
             _elementosFloats = new float[bytes.Length / 4];
-            Buffer.BlockCopy(bytes, 0, _elementosFloats, 0, bytes.Length);
+            Buffer.BlockCopy(bytes, 0, _elementosFloats, 0, _elementosFloats.Length * 4);
 
             string jsonStr = File.ReadAllText(metaPath);
             var metaArray = JsonSerializer.Deserialize<List<ElementoMetaJson>>(jsonStr) ?? new();
@@ -141,7 +141,7 @@ namespace PriraLix.Services.Data
 
             byte[] bytes = File.ReadAllBytes(binPath);
             _marbetesFloats = new float[bytes.Length / 4];
-            Buffer.BlockCopy(bytes, 0, _marbetesFloats, 0, bytes.Length);
+            Buffer.BlockCopy(bytes, 0, _marbetesFloats, 0, _marbetesFloats.Length * 4);
 
             string jsonStr = File.ReadAllText(metaPath);
             var metaArray = JsonSerializer.Deserialize<List<MarbeteFacialMetaJson>>(jsonStr) ?? new();

@@ -72,6 +72,8 @@ namespace PriraLix.Services.Data
 
         private void AddOrReplaceInternal(CameraInfo cam)
         {
+            // A replaced camera's old number no longer leads to it.
+            if (_byId.TryGetValue(cam.Id, out var old) && _byNumero.TryGetValue(old.Numero, out var oldByNum) && oldByNum == old) _byNumero.Remove(old.Numero);
             _byId[cam.Id] = cam;
             // Numero 0 or below is not indexed by number. A later camera with the same number
             // takes over the slot.

@@ -139,7 +139,7 @@ namespace PriraLix.Services.Data
                         }
 
                         // Verificaciones espaciales y de tiempo biométricas
-                        bool cameraMatch = hasId || rg.CameraId.Equals(cur.CameraId, StringComparison.OrdinalIgnoreCase);
+                        bool cameraMatch = hasId || string.Equals(rg.CameraId, cur.CameraId, StringComparison.OrdinalIgnoreCase);
                         // Because events come newest first, Items[0] holds the group's newest
                         // time, although the variable is named oldestInGroup. The last item is the
                         // oldest, so the batch check compares against the last event seen, and the
@@ -282,9 +282,8 @@ namespace PriraLix.Services.Data
                 var routeSteps = new List<RouteStep>();
                 foreach (var curr in eventsAsc)
                 {
-                    // Only consecutive repeats collapse, so A→B→A stays as three steps. CameraId
-                    // must not be null here, or Equals throws.
-                    if (routeSteps.Count == 0 || !routeSteps[routeSteps.Count - 1].CameraId.Equals(curr.CameraId, StringComparison.OrdinalIgnoreCase))
+                    // Only consecutive repeats collapse, so A→B→A stays as three steps.
+                    if (routeSteps.Count == 0 || !string.Equals(routeSteps[routeSteps.Count - 1].CameraId, curr.CameraId, StringComparison.OrdinalIgnoreCase))
                     {
                         routeSteps.Add(new RouteStep
                         {

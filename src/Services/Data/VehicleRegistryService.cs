@@ -174,10 +174,10 @@ namespace PriraLix.Services.Data
                         var dist = WeightedPlateDist(cleanPlate, item.PlacaClean);
                         // The 1.15 limit allows up to three confusion-pair swaps (3 × 0.35 =
                         // 1.05), or one full edit. It does not allow one edit plus a swap (1.35).
-                        // Ties keep the first match found.
+                        // Ties, compared at the stored two decimals, keep the first match found.
                         if (dist <= 1.15)
                         {
-                            if (!best.HasValue || dist < best.Value.Dist)
+                            if (!best.HasValue || Math.Round(dist, 2) < best.Value.Dist)
                                 best = (false, Math.Round(dist, 2), item);
                         }
                     }
