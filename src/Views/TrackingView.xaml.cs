@@ -116,7 +116,7 @@ public partial class TrackingView : UserControl
             {
                 // The camera match is case-insensitive, consistent with the Distinct used to build
                 // the combo.
-                if (camTag != "ALL" && !e.CameraId.Equals(camTag, StringComparison.OrdinalIgnoreCase)) return false;
+                if (camTag != "ALL" && !string.Equals(e.CameraId, camTag, StringComparison.OrdinalIgnoreCase)) return false;
                 return true;
             })
             .Where(e =>
