@@ -114,7 +114,7 @@ public partial class App : Application
             {
                 byte[] jpeg = await File.ReadAllBytesAsync(samplePhoto);
                 var frame = ImageProcessingUtils.DecodeJpegBgra(jpeg);
-                var faces = (await coord.FacialAi.DetectYunetFacesAsync(frame, false, 0.5, null, false)).Item1;
+                var faces = (await coord.FacialAi.DetectYunetFacesAsync(frame, false, 0.5, null, false)).Faces;
                 lines.Add($"[5] YuNet detected {faces.Count} face(s) in {Path.GetFileName(samplePhoto)}");
                 if (faces.Count > 0)
                 {
@@ -153,7 +153,7 @@ public partial class App : Application
             // Uses the letter O in place of the zero in the exact plate, so this checks that
             // lookup tolerates a one-character OCR confusion.
             var fuzzyMatch = coord.Vehicles.FindVehicleByPlate("SKV5O9B");
-            lines.Add($"[8] ALPR Plate Lookup: exact={exactMatch?.Item3.Nombre ?? "MISS"}, fuzzy={fuzzyMatch?.Item3.PlacaClean ?? "MISS"} (dist={fuzzyMatch?.Item2})");
+            lines.Add($"[8] ALPR Plate Lookup: exact={exactMatch?.Entry.Nombre ?? "MISS"}, fuzzy={fuzzyMatch?.Entry.PlacaClean ?? "MISS"} (dist={fuzzyMatch?.Dist})");
             if (exactMatch == null || fuzzyMatch == null) allOk = false;
 
             // SQLite store save

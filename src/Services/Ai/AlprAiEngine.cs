@@ -486,10 +486,10 @@ public class AlprAiEngine : IDisposable
             var entryData = _vehicles.FindVehicleByPlate(token);
             if (entryData.HasValue)
             {
-                var officialClean = entryData.Value.Item3.PlacaClean;
+                var officialClean = entryData.Value.Entry.PlacaClean;
                 // The default distance of 99 makes the first real distance win under Math.Min.
-                var prev = marbeteVotes.GetValueOrDefault(officialClean, (score: 0.0, dist: 99.0, entry: entryData.Value.Item3));
-                marbeteVotes[officialClean] = (prev.score + weight, Math.Min(prev.dist, entryData.Value.Item2), entryData.Value.Item3);
+                var prev = marbeteVotes.GetValueOrDefault(officialClean, (score: 0.0, dist: 99.0, entry: entryData.Value.Entry));
+                marbeteVotes[officialClean] = (prev.score + weight, Math.Min(prev.dist, entryData.Value.Dist), entryData.Value.Entry);
             }
             else
             {

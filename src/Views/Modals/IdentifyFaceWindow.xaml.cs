@@ -59,9 +59,8 @@ namespace PriraLix.Views.Modals
             // treated like a historical capture without biometric suggestions.
             if (_targetEvent.Embedding512 != null && _targetEvent.Embedding512.Length == 512)
             {
-                // Asks the bank for up to 5 closest matches; only the fourth tuple element, the
-                // candidate list, is used here.
-                var suggs = App.Coordinator.Bank.MatchQueries(new[] { _targetEvent.Embedding512 }, 5).Item4;
+                // Asks the bank for up to 5 closest matches; only the Top list is used here.
+                var suggs = App.Coordinator.Bank.MatchQueries(new[] { _targetEvent.Embedding512 }, 5).Top;
                 SuggestionsList.ItemsSource = suggs;
                 if (suggs.Count == 0)
                 {
