@@ -212,9 +212,9 @@ namespace PriraLix.Services
             foreach (var ev in list)
             {
                 sw.WriteLine(string.Join(",", new[] {
-                    Fm(ev.Id), Fm(ev.FechaFormatted), Fm(ev.HoraFormatted), Fm(ev.Kind == RecognitionKind.Face ? "FACIAL" : "PLACA"),
-                    Fm(ev.CameraId), Fm(ev.Caseta), Fm(ev.Label), Fm(ev.SubLabel), ev.Score.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture),
-                    ev.Identified ? "SI" : "NO", Fm(ev.Folio)
+                    CsvField(ev.Id), CsvField(ev.FechaFormatted), CsvField(ev.HoraFormatted), CsvField(ev.Kind == RecognitionKind.Face ? "FACIAL" : "PLACA"),
+                    CsvField(ev.CameraId), CsvField(ev.Caseta), CsvField(ev.Label), CsvField(ev.SubLabel), ev.Score.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture),
+                    ev.Identified ? "SI" : "NO", CsvField(ev.Folio)
                 }));
             }
         }
@@ -230,7 +230,7 @@ namespace PriraLix.Services
         /// Wraps a value in double quotes and doubles inner quotes, so commas and quotes stay in
         /// one CSV field; null becomes an empty quoted field.
         /// </summary>
-        internal static string Fm(string? s) => "\"" + (s ?? "").Replace("\"", "\"\"") + "\"";
+        internal static string CsvField(string? s) => "\"" + (s ?? "").Replace("\"", "\"\"") + "\"";
 
         public void Dispose()
         {

@@ -308,8 +308,8 @@ public partial class TrackingView : UserControl
         if (_selectedTrack == null) return;
         // Passes the ids of every sighting in the track, not just the best event, so all of them
         // can be tied to the identification.
-        var allFolios = _selectedTrack.EventsDesc.Select(x => x.Id).ToList();
-        var win = new IdentifyFaceWindow(_selectedTrack.BestEvent, allFolios)
+        var sightingIds = _selectedTrack.EventsDesc.Select(x => x.Id).ToList();
+        var win = new IdentifyFaceWindow(_selectedTrack.BestEvent, sightingIds)
         {
             Owner = Window.GetWindow(this)
         };

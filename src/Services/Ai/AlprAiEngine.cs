@@ -495,18 +495,18 @@ public class AlprAiEngine : IDisposable
             {
                 // 2. Buscar por candidatos posicionales
                 bool foundBase = false;
-                var blindCandidates = VehicleRegistryService.GenerateMxPositionalCandidates(token);
-                foreach (var (loc, posScore) in blindCandidates)
+                var positionalCandidates = VehicleRegistryService.GenerateMxPositionalCandidates(token);
+                foreach (var (plate, changes) in positionalCandidates)
                 {
-                    var buildVeh = _vehicles.TryGetExact(loc);
-                    if (buildVeh != null)
+                    var vehicle = _vehicles.TryGetExact(plate);
+                    if (vehicle != null)
                     {
-                        // A positional-candidate match is given a distance of 0.35 times its
-                        // positional score and only 0.85 of the weight, so it ranks below a direct
+                        // A positional-candidate match is given a distance of 0.35 per changed
+                        // character and only 0.85 of the weight, so it ranks below a direct
                         // registry hit. Only the first candidate found in the registry is counted.
-                        var candDist = Math.Round(posScore * 0.35, 2);
-                        var prev = marbeteVotes.GetValueOrDefault(buildVeh.PlacaClean, (score: 0.0, dist: 99.0, entry: buildVeh));
-                        marbeteVotes[buildVeh.PlacaClean] = (prev.score + weight * 0.85, Math.Min(prev.dist, candDist), buildVeh);
+                        var candDist = Math.Round(changes * 0.35, 2);
+                        var prev = marbeteVotes.GetValueOrDefault(vehicle.PlacaClean, (score: 0.0, dist: 99.0, entry: vehicle));
+                        marbeteVotes[vehicle.PlacaClean] = (prev.score + weight * 0.85, Math.Min(prev.dist, candDist), vehicle);
                         foundBase = true;
                         break;
                     }

@@ -141,16 +141,16 @@ namespace PriraLix.Services.Data
                         // Verificaciones espaciales y de tiempo biométricas
                         bool cameraMatch = hasId || string.Equals(rg.CameraId, cur.CameraId, StringComparison.OrdinalIgnoreCase);
                         // Because events come newest first, Items[0] holds the group's newest
-                        // time, although the variable is named oldestInGroup. The last item is the
-                        // oldest, so the batch check compares against the last event seen, and the
-                        // total check measures span from the group's newest event.
-                        var oldestInGroup = rg.Items[0].Timestamp;
-                        var currentBatchNewest = rg.Items[rg.Items.Count - 1].Timestamp;
+                        // time and the last item its oldest, so the batch check compares against
+                        // the last event seen, and the total check measures span from the group's
+                        // newest event.
+                        var newestInGroup = rg.Items[0].Timestamp;
+                        var oldestInGroup = rg.Items[rg.Items.Count - 1].Timestamp;
 
                         // Abs is applied, yet cur is never newer than either stamp, given the
                         // descending walk.
-                        double minutesDiffBatch = Math.Abs((currentBatchNewest - cur.Timestamp).TotalMinutes);
-                        double minutesDiffTotal = Math.Abs((oldestInGroup - cur.Timestamp).TotalMinutes);
+                        double minutesDiffBatch = Math.Abs((oldestInGroup - cur.Timestamp).TotalMinutes);
+                        double minutesDiffTotal = Math.Abs((newestInGroup - cur.Timestamp).TotalMinutes);
 
                         // Only the first group that qualifies is taken. Earlier-created groups,
                         // which hold newer events, win over later ones.

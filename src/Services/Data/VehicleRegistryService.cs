@@ -151,13 +151,13 @@ namespace PriraLix.Services.Data
             {
                 // An 8-character read is tried with its first or last character removed, in that
                 // order. A hit scores a fixed 0.75 and skips the fuzzy search.
-                var structuralPoses = new[] { cleanPlate[1..], cleanPlate[..^1] };
-                foreach (var pose in structuralPoses)
+                var trimmedReads = new[] { cleanPlate[1..], cleanPlate[..^1] };
+                foreach (var trimmed in trimmedReads)
                 {
-                    if (_platesIndex.TryGetValue(pose, out var posHit))
+                    if (_platesIndex.TryGetValue(trimmed, out var trimmedHit))
                     {
                         // Carácter basura pegado al marco de la placa
-                        return (false, 0.75, posHit); 
+                        return (false, 0.75, trimmedHit); 
                     }
                 }
             }
