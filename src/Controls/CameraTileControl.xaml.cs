@@ -51,7 +51,7 @@ namespace PriraLix.Controls
             CamBadgeText.Text = camera.Id;
             // badgeColorHex must parse as a color string; an invalid value throws from
             // ColorConverter.
-            CamBadgeBorder.Background = (Brush)new SolidColorBrush((Color)ColorConverter.ConvertFromString(badgeColorHex));
+            CamBadgeBorder.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(badgeColorHex));
             ZoneText.Text = string.IsNullOrWhiteSpace(camera.Zone) ? camera.Nombre : camera.Zone;
 
             PinBtn.Visibility = ShowPinButton ? Visibility.Visible : Visibility.Collapsed;
@@ -98,10 +98,10 @@ namespace PriraLix.Controls
             bool isPlate = ev.Kind == RecognitionKind.Plate;
 
             RecKindText.Text = isPlate ? "PLACA LPR" : "ARCFACE IA";
-            RecKindText.Foreground = (Brush)new SolidColorBrush((Color)ColorConverter.ConvertFromString(isPlate ? "#38BDF8" : "#C4B5FD"));
+            RecKindText.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(isPlate ? "#38BDF8" : "#C4B5FD"));
             RecFallbackIcon.Text = isPlate ? "🚗" : "👤";
-            RecStatusPill.Background = (Brush)new SolidColorBrush((Color)ColorConverter.ConvertFromString(ev.Identified ? "#2810B981" : "#28F59E0B"));
-            RecStatusText.Foreground = (Brush)new SolidColorBrush((Color)ColorConverter.ConvertFromString(ev.Identified ? "#34D399" : "#FBBF24"));
+            RecStatusPill.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(ev.Identified ? "#2810B981" : "#28F59E0B"));
+            RecStatusText.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(ev.Identified ? "#34D399" : "#FBBF24"));
             RecStatusText.Text = isPlate ? (ev.Identified ? "REGISTRADA" : "SIN MARBETE") : (ev.Identified ? "IDENTIFICADO" : "DESCONOCIDO");
             RecLabelText.Text = ev.Label;
             // Score is printed rounded with no decimals, e.g. 87.6 shows as "88%"; with no
@@ -109,7 +109,7 @@ namespace PriraLix.Controls
             RecSubText.Text = string.IsNullOrWhiteSpace(ev.SubLabel) ? ev.Caseta : $"{ev.SubLabel} • {ev.Score:0}%";
             RecTimeText.Text = FormatRelative(ev.Timestamp);
 
-            if (!string.IsNullOrWhiteSpace(ev.ThumbPath) && System.IO.File.Exists(ev.ThumbPath))
+            if (!string.IsNullOrWhiteSpace(ev.ThumbPath) && File.Exists(ev.ThumbPath))
             {
                 try
                 {
@@ -167,7 +167,7 @@ namespace PriraLix.Controls
                         LiveImage.Source = pkt.Image;
                         SpinnerOverlay.Visibility = Visibility.Collapsed;
                         TransportText.Text = $"{pkt.Transport} • {pkt.Fps} FPS";
-                        TransportText.Foreground = (Brush)new SolidColorBrush((Color)ColorConverter.ConvertFromString(pkt.Transport == "MJPEG" ? "#34D399" : "#38BDF8"));
+                        TransportText.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(pkt.Transport == "MJPEG" ? "#34D399" : "#38BDF8"));
                     });
                 },
                 err =>

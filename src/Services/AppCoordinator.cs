@@ -141,11 +141,11 @@ namespace PriraLix.Services
             SettingsChanged?.Invoke(this, EventArgs.Empty);
         }
 
-        public void IdentifyAndEnrollFace(RecognitionEvent targetEvent, BiometricCandidate candidate, System.Collections.Generic.IEnumerable<string>? groupIds = null)
+        public void IdentifyAndEnrollFace(RecognitionEvent targetEvent, BiometricCandidate candidate, IEnumerable<string>? groupIds = null)
         {
             // The target is always included, and group ids match case-insensitively; duplicate or
             // blank ids are dropped.
-            var idsToUpdate = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase) { targetEvent.Id };
+            var idsToUpdate = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { targetEvent.Id };
             if (groupIds != null)
             {
                 foreach (var id in groupIds)
@@ -203,9 +203,9 @@ namespace PriraLix.Services
             EventsUpdated?.Invoke(this, EventArgs.Empty);
         }
 
-        public void ExportEventsCsv(System.Collections.Generic.IEnumerable<RecognitionEvent> list, string filePath)
+        public void ExportEventsCsv(IEnumerable<RecognitionEvent> list, string filePath)
         {
-            using var sw = new System.IO.StreamWriter(filePath, false, Encoding.UTF8);
+            using var sw = new StreamWriter(filePath, false, Encoding.UTF8);
             // Column order must match the value order below; score uses one decimal with a point
             // whatever the culture, so it stays one field, and booleans become SI or NO.
             sw.WriteLine("ID,Fecha,Hora,Tipo,Camara,Caseta,Etiqueta,Detalle,Score,Identificado,Folio");
@@ -219,11 +219,11 @@ namespace PriraLix.Services
             }
         }
 
-        public void ExportEventsJson(System.Collections.Generic.IEnumerable<RecognitionEvent> list, string filePath)
+        public void ExportEventsJson(IEnumerable<RecognitionEvent> list, string filePath)
         {
             var opts = new JsonSerializerOptions { WriteIndented = true };
             var json = JsonSerializer.Serialize(list, opts);
-            System.IO.File.WriteAllText(filePath, json, Encoding.UTF8);
+            File.WriteAllText(filePath, json, Encoding.UTF8);
         }
 
         /// <summary>

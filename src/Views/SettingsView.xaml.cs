@@ -148,7 +148,7 @@ namespace PriraLix.Views
         private void ImportBanco_Click(object sender, RoutedEventArgs e)
         {
             var dlg = new OpenFileDialog { Title = "Selecciona banco_fotos_facial_cache.bin", Filter = "Binario ArcFace (*.bin)|*.bin" };
-            if (dlg.ShowDialog(System.Windows.Window.GetWindow(this)) == true)
+            if (dlg.ShowDialog(Window.GetWindow(this)) == true)
             {
                 // The bank is loaded by folder, not by file. Only the chosen file's directory is
                 // used, and it is persisted only when loading succeeds.

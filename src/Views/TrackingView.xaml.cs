@@ -52,7 +52,7 @@ public partial class TrackingView : UserControl
         CamCombo.Items.Clear();
         CamCombo.Items.Add(new ComboBoxItem { Content = "Todas las Cáms", Tag = "ALL" });
 
-        var camIds = new System.Collections.Generic.List<string>();
+        var camIds = new List<string>();
         camIds.AddRange(App.Coordinator.Catalog.FacialCameras.Select(c => c.Id));
         camIds.AddRange(App.Coordinator.Catalog.AlprCameras.Select(c => c.Id));
         // Cameras seen only in events are included too, so a camera missing from the catalog can

@@ -68,11 +68,11 @@ namespace PriraLix.Services.Data
             if (clean.Contains("CAM") || clean.Contains("ROJ") || clean.Contains("PEAT") || clean.Contains("IMPU")) return false;
 
             // Formatos aceptados:
-            return System.Text.RegularExpressions.Regex.IsMatch(clean, @"^[A-Z]{3}[0-9]{3}[A-Z]$") || // 3 letras, 3 dígitos, 1 letra
-                   System.Text.RegularExpressions.Regex.IsMatch(clean, @"^[A-Z]{3}[0-9]{4}$")      || // 3 letras, 4 dígitos
-                   System.Text.RegularExpressions.Regex.IsMatch(clean, @"^[A-Z]{2}[0-9]{4}[A-Z]$")  || // 2 letras, 4 dígitos, 1 letra
-                   System.Text.RegularExpressions.Regex.IsMatch(clean, @"^[A-Z]{2}[0-9]{2}[A-Z]{3}$")|| // 2 letras, 2 dígitos, 3 letras
-                   System.Text.RegularExpressions.Regex.IsMatch(clean, @"^[A-Z][0-9]{2}[A-Z]{3}$");    // 1 letra, 2 dígitos, 3 letras
+            return Regex.IsMatch(clean, @"^[A-Z]{3}[0-9]{3}[A-Z]$") || // 3 letras, 3 dígitos, 1 letra
+                   Regex.IsMatch(clean, @"^[A-Z]{3}[0-9]{4}$")      || // 3 letras, 4 dígitos
+                   Regex.IsMatch(clean, @"^[A-Z]{2}[0-9]{4}[A-Z]$")  || // 2 letras, 4 dígitos, 1 letra
+                   Regex.IsMatch(clean, @"^[A-Z]{2}[0-9]{2}[A-Z]{3}$")|| // 2 letras, 2 dígitos, 3 letras
+                   Regex.IsMatch(clean, @"^[A-Z][0-9]{2}[A-Z]{3}$");    // 1 letra, 2 dígitos, 3 letras
         }
 
         #endregion

@@ -39,7 +39,7 @@ public partial class CaptureViewerWindow : Window
     private void UpdateOverlayBox()
     {
         // Dibuja el bbox sobre la imagen renderizada real (la imagen está centrada/letter-boxed en Uniform)
-        if (_bmp == null || _ev.BboxWidthPct <= 0 || _ev.CapturePath == null || !File.Exists(_ev.CapturePath)) { BboxRect.Visibility = System.Windows.Visibility.Collapsed; return; }
+        if (_bmp == null || _ev.BboxWidthPct <= 0 || _ev.CapturePath == null || !File.Exists(_ev.CapturePath)) { BboxRect.Visibility = Visibility.Collapsed; return; }
         double sw = StageGrid.ActualWidth, sh = StageGrid.ActualHeight;
         // Before layout the stage is zero-sized; keep the current box state and wait for the next
         // SizeChanged.
@@ -60,7 +60,7 @@ public partial class CaptureViewerWindow : Window
         // A floor of 12 keeps tiny faces visible as a box on a small stage.
         BboxRect.Width = Math.Max(12, rendW * (_ev.BboxWidthPct / 100));
         BboxRect.Height = Math.Max(12, rendH * (_ev.BboxHeightPct / 100));
-        BboxRect.Visibility = System.Windows.Visibility.Visible;
+        BboxRect.Visibility = Visibility.Visible;
     }
 
     private void SaveBtn_Click(object sender, RoutedEventArgs e)

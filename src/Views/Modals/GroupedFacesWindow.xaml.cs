@@ -29,7 +29,7 @@ namespace PriraLix.Views.Modals
 
         private static BitmapSource? LoadBmp(string? path)
         {
-            if (string.IsNullOrWhiteSpace(path) || !System.IO.File.Exists(path)) return null;
+            if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) return null;
             try
             {
                 var bmp = new BitmapImage();

@@ -16,7 +16,7 @@ namespace PriraLix.Views.Modals
         private bool _showFullFrame;
         private BiometricCandidate? _selected;
 
-        public IdentifyFaceWindow(RecognitionEvent face, System.Collections.Generic.IEnumerable<string>? groupIds = null)
+        public IdentifyFaceWindow(RecognitionEvent face, IEnumerable<string>? groupIds = null)
         {
             InitializeComponent();
             _targetEvent = face;
@@ -36,7 +36,7 @@ namespace PriraLix.Views.Modals
             var path = _showFullFrame ? (_targetEvent.CapturePath ?? _targetEvent.ThumbPath) : (_targetEvent.ThumbPath ?? _targetEvent.CapturePath);
             // If neither file exists, the previous image stays on screen while the button label
             // still toggles.
-            if (!string.IsNullOrWhiteSpace(path) && System.IO.File.Exists(path))
+            if (!string.IsNullOrWhiteSpace(path) && File.Exists(path))
             {
                 var bmp = new BitmapImage();
                 bmp.BeginInit();
