@@ -371,11 +371,10 @@ public class AlprAiEngine : IDisposable
             if (lastSeen != null && (DateTimeOffset.Now - lastSeen.Timestamp).TotalSeconds < 45 && !force) continue;
 
             // Score
-            double shownScore;
             // Example: an exact match with a score of 5.4 gives 97.5 + 2.16, about 99.7, which is
             // capped at 99.2. An unregistered plate with a score of 2.0 gives 91.5, with a cap of
             // 96.
-            shownScore = identified
+            double shownScore = identified
                 ? Math.Min(99.2, bestDist == 0 ? Math.Round(97.5 + bestScore * 0.4, 1) : Math.Round(94.5 - bestDist * 8.0 + bestScore * 1.2, 1))
                 : Math.Min(96.0, Math.Round(85.5 + bestScore * 3.0, 1));
 
