@@ -3,9 +3,9 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Media.Imaging;
 using PriraLix.Models;
 using PriraLix.Services.Data;
+using PriraLix.Views;
 using PriraLix.Views.Modals;
 
 namespace PriraLix.Controls
@@ -79,30 +79,12 @@ namespace PriraLix.Controls
                 BorderBrushHex = ev.Identified ? "#202C46" : "#66F59E0B",
                 Event = ev,
                 Session = session,
-                ThumbBitmap = LoadThumb(ev.ThumbPath),
+                ThumbBitmap = TrackingView.LoadThumb(ev.ThumbPath, 112),
                 GroupBadgeText = session != null ? $"×{session.GroupCount}" : "",
                 GroupBadgeVisibility = session?.IsGrouped == true ? Visibility.Visible : Visibility.Collapsed,
                 IdentifyBtnVisibility = unknownFace ? Visibility.Visible : Visibility.Collapsed,
                 DiscardBtnVisibility = unknownFace ? Visibility.Visible : Visibility.Collapsed
             };
-        }
-
-        private static BitmapSource? LoadThumb(string? path)
-        {
-            if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) return null;
-            try
-            {
-                var bmp = new BitmapImage();
-                bmp.BeginInit();
-                // OnLoad releases the file at once; a small decode width keeps a long feed light.
-                bmp.CacheOption = BitmapCacheOption.OnLoad;
-                bmp.DecodePixelWidth = 112;
-                bmp.UriSource = new Uri(path, UriKind.Absolute);
-                bmp.EndInit();
-                bmp.Freeze();
-                return bmp;
-            }
-            catch { return null; }
         }
 
         private static FeedCardVm? CardOf(object sender) => (sender as FrameworkElement)?.DataContext as FeedCardVm;

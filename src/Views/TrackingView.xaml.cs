@@ -246,7 +246,7 @@ public partial class TrackingView : UserControl
         }).ToList();
     }
 
-    private static BitmapSource? LoadThumb(string? path, int px)
+    internal static BitmapSource? LoadThumb(string? path, int px)
     {
         // A missing file or a decode failure gives a null image instead of an exception, so one
         // bad path cannot break the whole list.
